@@ -88,8 +88,8 @@ public class BagPanel : MonoBehaviour
     static BackpackData GetBagData(ItemSlot packSlot, bool create)
     {
         if (packSlot == null || packSlot.IsEmpty() || packSlot.data == null) return null;
-        if (packSlot.data.TryGetDataEntry(DataEntryKey.Backpack, out BackpackData bd)) return bd;
-        return create ? packSlot.data.RegisterNewEntry<BackpackData>(DataEntryKey.Backpack) : null;
+        if (packSlot.data.TryGetDataEntry(DataEntryKey.BackpackData, out BackpackData bd)) return bd;
+        return create ? packSlot.data.RegisterNewEntry<BackpackData>(DataEntryKey.BackpackData) : null;
     }
 
     static int BagCapacity(ItemSlot packSlot, BackpackData bd)

@@ -12,6 +12,7 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
 using Zorro.Core;
+using Zorro.Core.Serizalization;
 using Debug = UnityEngine.Debug;
 
 /// <summary>
