@@ -135,11 +135,18 @@ public class Host
 
     static string Slot(ItemSlot slot) => (slot == null || slot.IsEmpty() ? "-" : slot.prefab.name) + Contents(slot);
 
-    static string Place(Transform t)
+    // The centre and size of a UI element, in screen pixels.
+    public static (Vector2 centre, Vector2 size) OnScreen(Transform t)
     {
         var c = new Vector3[4];
         ((RectTransform)t).GetWorldCorners(c);
-        return $"({(c[0].x + c[2].x) / 2:0}, {(c[0].y + c[2].y) / 2:0}) size {c[2].x - c[0].x:0}x{c[2].y - c[0].y:0}";
+        return (((Vector2)c[0] + (Vector2)c[2]) * 0.5f, (Vector2)c[2] - (Vector2)c[0]);
+    }
+
+    static string Place(Transform t)
+    {
+        var (centre, size) = OnScreen(t);
+        return $"({centre.x:0}, {centre.y:0}) size {size.x:0}x{size.y:0}";
     }
 
     public string Show()

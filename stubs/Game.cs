@@ -456,7 +456,11 @@ public class Character : MonoBehaviour
 
     void Update()
     {
-        if (!data.fullyConscious && Time.time >= wakeAt) data.fullyConscious = true;
+        if (wakeAt > 0f && Time.time >= wakeAt)
+        {
+            data.fullyConscious = true;
+            wakeAt = 0f;
+        }
         if (IsLocal) input.Sample();
     }
 

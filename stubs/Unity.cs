@@ -446,15 +446,22 @@ namespace TMPro
 
 namespace UnityEngine.InputSystem
 {
-    // Pressed or not as the host sets it; "this frame" compares with the end of the last frame.
+    // Pressed or let go as the host sets it between frames, seen as such for the next frame.
     public class ButtonControl
     {
-        bool wasDown;
         public bool isPressed { get; private set; }
-        public bool wasPressedThisFrame => isPressed && !wasDown;
-        public bool wasReleasedThisFrame => !isPressed && wasDown;
-        public void Set(bool down) => isPressed = down;
-        internal void EndFrame() => wasDown = isPressed;
+        public bool wasPressedThisFrame { get; private set; }
+        public bool wasReleasedThisFrame { get; private set; }
+
+        public void Set(bool down)
+        {
+            if (down == isPressed) return;
+            isPressed = down;
+            if (down) wasPressedThisFrame = true;
+            else wasReleasedThisFrame = true;
+        }
+
+        internal void EndFrame() => wasPressedThisFrame = wasReleasedThisFrame = false;
     }
 
     public class KeyControl : ButtonControl { }
