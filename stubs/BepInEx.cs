@@ -16,8 +16,7 @@ namespace BepInEx
     {
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
-        public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; Version = version; }
+        public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -82,7 +81,6 @@ namespace BepInEx.Logging
         void Log(string level, object data) => Console.WriteLine($"[{level,-7}:{SourceName,10}] {data}");
         public void LogInfo(object data) => Log("Info", data);
         public void LogDebug(object data) => Log("Debug", data);
-        public void LogWarning(object data) => Log("Warning", data);
         public void LogError(object data) => Log("Error", data);
     }
 }

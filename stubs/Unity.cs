@@ -8,8 +8,8 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideAndDontSave = 61 }
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum HideFlags { HideAndDontSave = 61 }
+    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera }
 
     public class Object
     {
@@ -159,7 +159,7 @@ namespace UnityEngine
         public Vector3 forward = new Vector3(0f, 0f, 1f);
         public Vector3 localScale = Vector3.one;
 
-        public Transform parent { get => parentTransform; set => SetParent(value); }
+        public Transform parent => parentTransform;
 
         public void SetParent(Transform p, bool worldPositionStays = true)
         {
@@ -294,7 +294,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
         public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
     }
 
@@ -338,7 +337,6 @@ namespace UnityEngine
         public static Vector2 Lerp(Vector2 a, Vector2 b, Vector2 t) => new Vector2(a.x + (b.x - a.x) * t.x, a.y + (b.y - a.y) * t.y);
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-        public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
         public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
         public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
         public static bool operator ==(Vector2 a, Vector2 b) => a.x == b.x && a.y == b.y;
@@ -430,7 +428,7 @@ namespace UnityEngine.UI
 
 namespace TMPro
 {
-    public enum TextAlignmentOptions { Left, Center }
+    public enum TextAlignmentOptions { Center }
     public class TMP_FontAsset : UnityEngine.Object { }
 
     public class TMP_Text : UnityEngine.UI.Graphic
