@@ -68,7 +68,11 @@ public class DoubleUpTests
 
     static Transform BagSlot(int i) => GUIManager.instance.backpackWheel.slices[i + 1].image.transform;
 
-    static string MouseAt(Transform t) => FormattableString.Invariant($"mouse {Host.OnScreen(t).centre.x} {Host.OnScreen(t).centre.y}");
+    static string MouseAt(Transform t)
+    {
+        var centre = Host.OnScreen(t).centre;
+        return FormattableString.Invariant($"mouse {centre.x} {centre.y}");
+    }
     void Click(Transform t) => Run(MouseAt(t), "left down", "left up");
     void Drag(Transform from, Transform to) => Run(MouseAt(from), "left down", MouseAt(to), "left up");
 
