@@ -469,9 +469,9 @@ public class BagPanel : MonoBehaviour
         BackpackWheel w = Wheel;
         if (w == null || !w.chosenSlice.IsSome) return -1;
         Traverse slice = Traverse.Create(w.chosenSlice.Value);
-        if (slice.Field("isBackpackWear").GetValue<bool>() || slice.Field("isStashSlice").GetValue<bool>() || slice.Field("isJetpackFuelSlice").GetValue<bool>())
+        if (slice.Field("isBackpackWear").GetValue<bool>() || slice.Field("stashSlice").GetValue<bool>() || slice.Field("jetpackFuelSlice").GetValue<bool>())
             return -1;
-        return BagBase(openPack) + slice.Field("slotID").GetValue<byte>();
+        return BagBase(openPack) + slice.Field("backpackSlot").GetValue<byte>();
     }
 
     // ---- hotbar ----

@@ -186,10 +186,10 @@ public class DoubleUp : BaseUnityPlugin
         // Shift each hotbar layout left only once.
         if (layout != null && shiftedLayout != layout)
         {
-            // The layout is moved left by one slot plus spacing, so the row with the extra slot
-            // stays centered. With a 60 wide slot and spacing 10 the shift is 70. It is skipped
+            // The layout is moved left by half of one slot plus spacing, so the row with the extra
+            // slot stays centered. With a 60 wide slot and spacing 10 the shift is 35. It is skipped
             // when the same layout comes back, so the shift is never applied twice.
-            layout.anchoredPosition -= new Vector2(adv, 0f);
+            layout.anchoredPosition -= new Vector2(adv * 0.5f, 0f);
             shiftedLayout = layout;
         }
 

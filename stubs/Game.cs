@@ -674,16 +674,16 @@ public class BackpackWheelSlice : MonoBehaviour
 {
     public struct SliceData
     {
-        public bool isBackpackWear, isStashSlice, isJetpackFuelSlice;
-        public byte slotID;
+        public bool isBackpackWear, stashSlice, jetpackFuelSlice;
+        public byte backpackSlot;
     }
 
     public SliceData data;
     public RawImage image;
     public bool isBackpackWear => data.isBackpackWear;
-    public bool stashSlice => data.isStashSlice;
-    public bool jetpackFuelSlice => data.isJetpackFuelSlice;
-    public byte backpackSlot => data.slotID;
+    public bool stashSlice => data.stashSlice;
+    public bool jetpackFuelSlice => data.jetpackFuelSlice;
+    public byte backpackSlot => data.backpackSlot;
 }
 
 public class BackpackWheel : MonoBehaviour
@@ -706,7 +706,7 @@ public class BackpackWheel : MonoBehaviour
             go.transform.SetParent(transform);
             ((RectTransform)go.transform).sizeDelta = Vector2.zero;
             var slice = slices[i] = go.GetComponent<BackpackWheelSlice>();
-            slice.data = new BackpackWheelSlice.SliceData { isBackpackWear = i == 0, slotID = (byte)(i - 1) };
+            slice.data = new BackpackWheelSlice.SliceData { isBackpackWear = i == 0, backpackSlot = (byte)(i - 1) };
             slice.image = new GameObject("Icon", typeof(RectTransform), typeof(RawImage)).GetComponent<RawImage>();
             slice.image.transform.SetParent(go.transform);
             var rt = (RectTransform)slice.image.transform;

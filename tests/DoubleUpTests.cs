@@ -302,7 +302,7 @@ public class DoubleUpTests
         // One slot plus spacing (60 + 10) right of the backpack slot, on a canvas scaled 1.5.
         var offset = Host.OnScreen(ui.transform).centre - Host.OnScreen(GUIManager.instance.backpack.transform).centre;
         Assert.Equal((105.0, 0.0), (Math.Round(offset.x, 3), Math.Round(offset.y, 3)));
-        Assert.Equal(-70f, row.anchoredPosition.x);
+        Assert.Equal(-35f, row.anchoredPosition.x);
 
         Run("pickup Fannypack", "key 5", "wait 0.5");
         Assert.Equal(72.0, Size(ui).x, 3);
@@ -310,7 +310,7 @@ public class DoubleUpTests
         Run("key 5", "wait 0.5");
         Assert.Equal(60.0, Size(ui).x, 3);
         Assert.False(ui.fill.enabled);
-        Assert.Equal(-70f, row.anchoredPosition.x);
+        Assert.Equal(-35f, row.anchoredPosition.x);
     }
 
     [Fact]
@@ -320,7 +320,7 @@ public class DoubleUpTests
         Run("show");
         Object.Destroy(FannyUI.gameObject);
         Run("show");
-        Assert.Equal(-70f, row.anchoredPosition.x);
+        Assert.Equal(-35f, row.anchoredPosition.x);
         FannyUI.SetSelected(true);
         GUIManager.instance.backpack.SetSelected(true);
         Assert.Equal((60f, 72.0), (Size(FannyUI).x, Math.Round(Size(GUIManager.instance.backpack).x, 3)));
@@ -385,6 +385,12 @@ public class DoubleUpTests
         Drag(BagSlot(0), PanelPart("Slot1"));
         Assert.Equal("Rope", Name(P.itemSlots[0]));
         Assert.True(Bag(P.backpackSlot)[0].IsEmpty());
+        // Past the icon ring, the slice the wheel has chosen in the mouse's direction.
+        var centre = new Vector2(Screen.width, Screen.height) * 0.5f;
+        var past = centre + (Host.OnScreen(BagSlot(1)).centre - centre) * 2.5f;
+        Click(PanelPart("Slot1"));
+        Run(FormattableString.Invariant($"mouse {past.x} {past.y}"), "left down", "left up");
+        Assert.Equal("Rope", Name(Bag(P.backpackSlot)[1]));
     }
 
     [Fact]
