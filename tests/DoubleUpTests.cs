@@ -68,11 +68,8 @@ public class DoubleUpTests
 
     static Transform BagSlot(int i) => GUIManager.instance.backpackWheel.slices[i + 1].image.transform;
 
-    static string MouseAt(Transform t)
-    {
-        var centre = Host.OnScreen(t).centre;
-        return FormattableString.Invariant($"mouse {centre.x} {centre.y}");
-    }
+    static string MouseAt(Vector2 point) => FormattableString.Invariant($"mouse {point.x} {point.y}");
+    static string MouseAt(Transform t) => MouseAt(Host.OnScreen(t).centre);
     void Click(Transform t) => Run(MouseAt(t), "left down", "left up");
     void Drag(Transform from, Transform to) => Run(MouseAt(from), "left down", MouseAt(to), "left up");
 
@@ -389,7 +386,7 @@ public class DoubleUpTests
         var centre = new Vector2(Screen.width, Screen.height) * 0.5f;
         var past = centre + (Host.OnScreen(BagSlot(1)).centre - centre) * 2.5f;
         Click(PanelPart("Slot1"));
-        Run(FormattableString.Invariant($"mouse {past.x} {past.y}"), "left down", "left up");
+        Run(MouseAt(past), "left down", "left up");
         Assert.Equal("Rope", Name(Bag(P.backpackSlot)[1]));
     }
 
