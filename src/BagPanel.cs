@@ -74,7 +74,7 @@ public class BagPanel : MonoBehaviour
         if (loc < p.itemSlots.Length)
             return p.itemSlots[loc];
 
-        byte pack = loc >= 40 ? (byte)4 : loc >= 30 ? (byte)3 : (byte)255;
+        byte pack = loc >= 40 ? DoubleUp.FannySlotId : loc >= 30 ? (byte)3 : (byte)255;
         if (pack == 255) return null;
         inBag = true;
 
@@ -237,7 +237,7 @@ public class BagPanel : MonoBehaviour
 
         var bag = c.data.currentItem as Backpack;
         byte packSlot = c.refs.items.currentSelectedSlot.IsSome ? c.refs.items.currentSelectedSlot.Value : (byte)255;
-        bool carrying = bag != null && (packSlot == 3 || packSlot == 4);
+        bool carrying = bag != null && (packSlot == 3 || packSlot == DoubleUp.FannySlotId);
 
         var mouse = Mouse.current;
         var kb = Keyboard.current;
