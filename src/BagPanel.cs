@@ -144,7 +144,7 @@ public class BagPanel : MonoBehaviour
         var selected = p.character.refs.items.currentSelectedSlot;
         if (!inBag && selected.IsSome && selected.Value == from) return;
 
-        if (Photon.Pun.PhotonNetwork.IsMasterClient)
+        if (PhotonNetwork.IsMasterClient)
         {
             PhotonView view = PhotonNetwork.InstantiateItemRoom(s.GetPrefabName(), pos, Quaternion.identity, true)
                 .GetComponent<PhotonView>();
